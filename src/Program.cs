@@ -20,6 +20,8 @@ namespace RenvaBex
 
                 string InfoKeyPath = Path.Combine(OptionsFolder, "tx31");
 
+                Directory.CreateDirectory(OptionsFolder);
+
                 // Written only when absent, so reinstalling or uninstalling keeps the first
                 // install date; the date is stored as Base64 of its ASCII "yyyy-MM-dd" text.
                 if (!File.Exists(InfoKeyPath))
