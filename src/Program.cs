@@ -31,7 +31,7 @@ namespace RenvaBex
                 // Note: (currently,) this should run on Desktop, Local Admin session
                 string InstPath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
-                string agentPath1 = Path.Combine(InstPath, "MVTrialNotifier.exe");
+                string notifierPath = Path.Combine(InstPath, "MVTrialNotifier.exe");
 
                 Microsoft.Win32.RegistryKey RunKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 
@@ -41,7 +41,7 @@ namespace RenvaBex
                     {
                         // Any argument at all selects removal; its value is not read.
                         if (args.Length == 0)
-                            RunKey.SetValue("MailValve EX", agentPath1);
+                            RunKey.SetValue("MailValve EX", notifierPath);
                         else
                             RunKey.DeleteValue("MailValve EX", false);
                     }
@@ -53,7 +53,7 @@ namespace RenvaBex
                 }
 
                 string PowerShellScript = Path.Combine(InstPath, "exshell.psc1");
-                string agentPath2 = Path.Combine(InstPath, "MailValveEX.dll");
+                string agentPath = Path.Combine(InstPath, "MailValveEX.dll");
                 string RunArgs1 = "-PSConsoleFile \"" + PowerShellScript + "\" -command ";
 
                 string PowerShellScript2 = Path.Combine(InstPath, "exshell2010.psc1");
@@ -72,7 +72,7 @@ namespace RenvaBex
 
                 if (args.Length == 0)
                     Scripts = new string[]{"Net Stop MSExchangeTransport",
-                        "Install-TransportAgent -Name 'MailValve EX' -AssemblyPath '" + agentPath2.Replace("'", "''") + "' -TransportAgentFactory RenvaBex.MailValveEXAgentFactory",
+                        "Install-TransportAgent -Name 'MailValve EX' -AssemblyPath '" + agentPath.Replace("'", "''") + "' -TransportAgentFactory RenvaBex.MailValveEXAgentFactory",
                         "Enable-Transportagent -Identity 'MailValve EX'", "Get-TransportAgent -Identity 'MailValve EX'", "Net Start MSExchangeTransport"};
                 else Scripts = new string[]{"Net Stop MSExchangeTransport",
                         "Uninstall-TransportAgent -Identity 'MailValve EX' -Confirm:$False", "Net Start MSExchangeTransport"};
@@ -109,7 +109,7 @@ namespace RenvaBex
                     if (args.Length == 0)
                     {
                         var processRun = new Process();
-                        processRun.StartInfo.FileName = agentPath1;
+                        processRun.StartInfo.FileName = notifierPath;
                         processRun.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                         processRun.Start();
                      }
