@@ -52,12 +52,12 @@ namespace RenvaBex
                         RunKey.Dispose();
                 }
 
-                string PowerShellScript = Path.Combine(InstPath, "exshell.psc1");
+                string ConsoleFile = Path.Combine(InstPath, "exshell.psc1");
                 string agentPath = Path.Combine(InstPath, "MailValveEX.dll");
-                string RunArgs1 = "-PSConsoleFile \"" + PowerShellScript + "\" -command ";
+                string RunArgs1 = "-PSConsoleFile \"" + ConsoleFile + "\" -command ";
 
-                string PowerShellScript2 = Path.Combine(InstPath, "exshell2010.psc1");
-                string RunArgs2 = "-PSConsoleFile \"" + PowerShellScript2 + "\" -command ";
+                string ConsoleFile2 = Path.Combine(InstPath, "exshell2010.psc1");
+                string RunArgs2 = "-PSConsoleFile \"" + ConsoleFile2 + "\" -command ";
 
                 DebugID++;
 
