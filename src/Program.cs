@@ -112,7 +112,7 @@ namespace RenvaBex
                         processRun.StartInfo.FileName = notifierPath;
                         processRun.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                         processRun.Start();
-                     }
+                    }
                     else
                     {
                         try
